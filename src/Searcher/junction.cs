@@ -1,0 +1,40 @@
+using System.Collections;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Searcher
+{
+    [ComVisible(false)]
+    public class Junction
+    {
+        private Relation _rootDirectory = null;
+        private ArrayList _items = new ArrayList();
+
+        /// <summary>
+        /// Инициализирует новый экземпляр класса.
+        /// </summary>
+        internal Junction()
+        {
+        }
+
+        /// <summary>
+        /// Получает или задает корневой узел дерева соединений.
+        /// </summary>
+        public Relation Root
+        {
+            [DebuggerStepThrough]
+            get { return _rootDirectory; }
+            [DebuggerStepThrough]
+            set { _rootDirectory = value; }
+        }
+
+        /// <summary>
+        /// Получает список примкнувших критериев в порядке добавления в данное ветвление.
+        /// </summary>
+        public ArrayList Items
+        {
+            [DebuggerStepThrough]
+            get { return _items; }
+        }
+    }
+}
