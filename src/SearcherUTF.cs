@@ -164,7 +164,7 @@ namespace Searcher
         /// <summary>
         /// Путь к колонке
         /// </summary>
-        public IList Path
+        public ArrayList Path
         {
             [DebuggerStepThrough]
             get
@@ -418,7 +418,7 @@ namespace Searcher
                     {
                         case MakeMethod.In:
                             op = new OperatorNode(OperatorType.InSubQuery, head.JoinRevert);
-                            op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Parent.Alias, head.ParentColumn.Name)));
+                            op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", (head.Parent as Relation).Alias, head.ParentColumn.Name)));
                             op.AddChild(resNode);
                             resNode.ProjList.AddChild(new ProjNode(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Alias, head.ChildColumn.Name))));
                             break;
@@ -428,7 +428,7 @@ namespace Searcher
                             resNode.ProjList.AddChild(new ProjNode(new OperandNode(OperandType.Value, 1)));
                             resNode.Where = new OperatorNode(OperatorType.Equal, false);
                             resNode.Where.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Alias, head.ChildColumn.Name)));
-                            resNode.Where.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Parent.Alias, head.ParentColumn.Name)));
+                            resNode.Where.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", (head.Parent as Relation).Alias, head.ParentColumn.Name)));
                             break;
                     }
                 }
@@ -438,7 +438,7 @@ namespace Searcher
                     {
                         case FunctionType.None:
                             op = new OperatorNode(OperatorType.Equal, false);
-                            op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Parent.Alias, head.ParentColumn.Name)));
+                            op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", (head.Parent as Relation).Alias, head.ParentColumn.Name)));
                             op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Alias, head.ChildColumn.Name)));
                             break;
                         default:
@@ -459,7 +459,7 @@ namespace Searcher
 
                                 op = new OperatorNode(OperatorType.Equal, false);
                                 op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", resNode.Alias, head.ChildColumn.Name)));
-                                op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", head.Parent.Alias, head.ParentColumn.Name)));
+                                op.AddChild(new OperandNode(OperandType.Column, String.Format("{0}.{1}", (head.Parent as Relation).Alias, head.ParentColumn.Name)));
                                 goal.From.AddChild(resNode);
 
                                 foreach (OperandNode on in ci.Columns)
@@ -726,7 +726,7 @@ namespace Searcher
     /// <summary>
     /// Описание атрибута: определяет необходимость копирвоания для свойства
     /// </summary>
-    [AttributeUsage(AttributeTargets.Property), ComVisible(false)]
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Field), ComVisible(false)]
     public sealed class CopyAttribute : Attribute
     {
         /// <summary>

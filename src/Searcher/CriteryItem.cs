@@ -164,8 +164,10 @@ namespace Searcher
             {
                 if (this["switch"])
                 {
-                    if (!Critery.Switches.ContainsValue(_parsedValue)) return "";
-                    return (string)Critery.Switches.GetKey(Critery.Switches.IndexOfValue(_parsedValue));
+                    bool negative = _parsedValue.StartsWith("^");
+                    string value = negative ? _parsedValue.Substring(1) : _parsedValue;
+                    if (!Critery.Switches.ContainsValue(value)) return "";
+                    return String.Format("{0}{1}", negative ? "^" : "", Critery.Switches.GetKey(Critery.Switches.IndexOfValue(value)));
                 }
                 return _parsedValue;
             }

@@ -88,14 +88,14 @@ namespace Searcher
 
 			EntityColumn column = new EntityColumn(this);
 			column.Name = name;
-			column.DataType = dataType;
+			column.DataType = column.UseParseType = dataType;
 			if(isPrimaryKey)
 				_pkey = column;
 			_columns.Add(name, column);
 			return column;
 		}
 
-		internal IList FindPaths(Entity goal)
+		internal ArrayList FindPaths(Entity goal)
 		{
 			ArrayList result = new ArrayList();
 			

@@ -153,7 +153,7 @@ namespace Searcher
 			}
 		}
 
-		public IList CItems
+		public ArrayList CItems
 		{
 			[DebuggerStepThrough]
 			get
