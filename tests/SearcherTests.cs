@@ -225,5 +225,51 @@ namespace Searcher.Tests
 		{
 			Assert.Equal("select t0.ID from PERSON t0, ORG t1 where (t0.AGE between 20 and 30 and t0.BIRTH >= convert(datetime,'01/02/2020 00:00',101) and DAY(t0.BIRTH) = 5 and UPPER(t0.NAME) like 'SM%' and exists(select 1 from PHONE t2 where (t2.PERSON_ID = t0.ID and t2.KIND = 'H')) and t0.ORG_ID = t1.ID and t1.TITLE in ('Acme','Beta'))", Sql(DbmsType.MSSql, Values));
 		}
+		[Theory]
+		[InlineData("select t0.ID from PERSON t0 where t0.AGE <> 20", "age=^20")]
+		[InlineData("select t0.ID from PERSON t0 where t0.AGE not in (20,21)", "age=^20|^21")]
+		[InlineData("select t0.ID from PERSON t0, ORG t1 where (t0.ORG_ID = t1.ID and t1.TITLE <> 'Acme')", "org=^Acme")]
+		[InlineData("select t0.ID from PERSON t0 where not exists(select 1 from PHONE t1 where (t1.PERSON_ID = t0.ID and t1.NUM = '555'))", "phone=^555")]
+		public void GetSql_Negation_KeptOnEveryPath(string expected, string value)
+		{
+			Assert.Equal(expected, Sql(DbmsType.Oracle, "result=PERSON", value));
+			Assert.Equal(expected, Sql(DbmsType.MSSql, "result=PERSON", value));
+		}
+
+		[Theory]
+		[InlineData("select t0.ID from PERSON t0 where UPPER(t0.NAME) = 'O''BRIEN'", "result=PERSON", "name=O'Brien")]
+		[InlineData("select t0.ID from ITEM t0 where t0.PRICE between 1.500 and 2.500", "result=ITEM", "price=1.5:2.5")]
+		[InlineData("select t0.ID from PERSON t0, (select t1.PERSON_ID, count(t1.NUM) cntN from PHONE t1 group by t1.PERSON_ID) sN where (sN.PERSON_ID = t0.ID and sN.cntN >= 3)", "result=PERSON", "Count(phone)=3:null")]
+		public void GetSql_Values_DecoratedInBothDialects(string expected, params string[] values)
+		{
+			Assert.Equal(expected, Sql(DbmsType.Oracle, values));
+			Assert.Equal(expected, Sql(DbmsType.MSSql, values));
+		}
+
+		[Fact]
+		public void GetSql_RelationDeclaredOnOtherEntity_JoinsRightColumns()
+		{
+			Dictionary dictionary = Load(@"<d>
+	<entity name='PERSON'><column name='ID' type='System.Int32' primary_key='1'/><column name='NAME' type='System.String'/></entity>
+	<entity name='PHONE'>
+		<column name='ID' type='System.Int32' primary_key='1'/>
+		<column name='PERSON_ID' type='System.Int32'><relation entity='PERSON' column='ID' cardinality='1..1'/></column>
+		<column name='NUM' type='System.String'/>
+	</entity>
+	<critery name='result' mask=''/>
+	<critery name='num' mask='M' column='PHONE/NUM'/>
+	<critery name='name' mask='M' column='PERSON/NAME'/>
+</d>");
+			Assert.Equal("select t0.ID from PERSON t0, PHONE t1 where (t0.ID = t1.PERSON_ID and t1.NUM = '555')", Normalize(NewSet(dictionary, "result=PERSON", "num=555").GetSql(DbmsType.Oracle)));
+			Assert.Equal("select t0.ID from PHONE t0, PERSON t1 where (t0.PERSON_ID = t1.ID and t1.NAME = 'Smith')", Normalize(NewSet(dictionary, "result=PHONE", "name=Smith").GetSql(DbmsType.Oracle)));
+		}
+
+		[Fact]
+		public void GetSql_Now_IsTodayInMonthFirstCulture()
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("en-US");
+			string today = DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
+			Assert.Equal(String.Format("select t0.ID from PERSON t0 where t0.BIRTH between to_date('{0} 00 00','dd/mm/yyyy hh24 mi') and to_date('{0} 23 59','dd/mm/yyyy hh24 mi')", today), Sql(DbmsType.Oracle, "result=PERSON", "birth=&now"));
+		}
 	}
 }

@@ -61,12 +61,6 @@ namespace Searcher
             set { Clear(); _dictionary = value; }
         }
 
-        private object StringPreParsing(ref object value, bool uprBound)
-        {
-            if (value != null) value = value.ToString().Replace("'", "''");
-            return value;
-        }
-
         private object DateTimePreParsing(ref object value, bool uprBound)
         {
             if (value != null)
@@ -267,10 +261,6 @@ namespace Searcher
                         if (typeof(DateTime) == it.DataType)
                         {
                             enumer = Scaner.Parse(it, it.ParsedValue, new PreParsingObjValue(DateTimePreParsing));                      // разбираем только распознанное в предыдущем парсинге значение
-                        }
-                        else if (typeof(string) == it.DataType)
-                        {
-                            enumer = Scaner.Parse(it, it.ParsedValue, new PreParsingObjValue(StringPreParsing));                        // для критериев, связанных со строковыми данными, задаем гарантированное экранирование, только для строковых данных - иначе будет искажено
                         }
                         else
                         {
@@ -542,7 +532,7 @@ namespace Searcher
                             {
                                 ci.FuncType = func.ft;
                                 if (func.returnType != null)
-                                    ci.DataType = func.returnType;
+                                    ci.DataType = ci.UseParseDataType = func.returnType;
                                 if (func.mask != null)
                                     ci.Mask = func.mask;
                             }
@@ -559,7 +549,7 @@ namespace Searcher
                                 {
                                     ci.FuncType = func.ft;
                                     if (func.returnType != null)
-                                        ci.DataType = func.returnType;
+                                        ci.DataType = ci.UseParseDataType = func.returnType;
                                     if (func.mask != null)
                                         ci.Mask = func.mask;
                                 }

@@ -105,7 +105,7 @@ namespace Searcher
 			if(result.Count == 0)
 				foreach(EntityColumn cc in goal.Columns.Values)
 					if(cc.Relations.Contains(Name))
-						result.Add(new Pair(cc.Relations[Name], (cc.Relations[Name] as Relation).Reverse()));
+						result.Add(new Pair((cc.Relations[Name] as Relation).Reverse(), cc.Relations[Name]));
 
 			return result;
 		}

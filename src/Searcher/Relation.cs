@@ -215,7 +215,7 @@ namespace Searcher
 
 		public bool IsOdd()
 		{
-			return IsRoot() || (_options.MaxOccurs > 1 && _options.OwnReprs == 0 && _options.DescReprs == 0);
+			return _options.MaxOccurs > 1 && _options.OwnReprs == 0 && _options.DescReprs == 0;
 		}
 
 		public bool IsNegative()

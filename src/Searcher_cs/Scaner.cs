@@ -14,8 +14,7 @@ namespace Searcher
 		{
 			if ((type == typeof(DateTime)) &&
 				(string.Compare(macro, "&now", true) == 0))
-				return DateTime.Today.ToString("dd/MM/yyyy",
-					new CultureInfo("en-GB", false));
+				return DateTime.Today.ToString("d", CultureInfo.CurrentCulture);
 			return macro;
 		}
 
