@@ -118,6 +118,8 @@ namespace Searcher.Tests
 		[InlineData("<d><entity name='A'><column name='ID'/></entity></d>", "Отсутствует атрибут type у элемента column (строка 1, позиция 29)")]
 		[InlineData("<d><entity name='A'><column name='ID' type='System.Int32'><relation entity='B' column='ID'/></column></entity></d>", "Не удалось разрешить связь: сущность B, колонка ID")]
 		[InlineData("<d><entity name='A'><column name='ID' type='System.Int32'/></entity><critery name='c' mask='' column='A/NONE'/></d>", "Неверное определение колонки A/NONE для критерия c: Отсутствует определение NONE")]
+		[InlineData("<d><entity name='A'><column name='ID' type='System.Int32'><relation entity='A' column='ID' cardinality='0..n'/></column></entity></d>", "Неверное значение атрибута cardinality у элемента relation (строка 1, позиция 92)")]
+		[InlineData("<d><entity name='A'><column name='ID' type='System.Int32'><relation entity='A' column='ID' cardinality='0.n'/></column></entity></d>", "Неверное значение атрибута cardinality у элемента relation (строка 1, позиция 92)")]
 		public void LoadDictionary_Malformed_RaisesResourceMessage(string xml, string message)
 		{
 			ApplicationException e = Assert.Throws<ApplicationException>(() => Load(xml));

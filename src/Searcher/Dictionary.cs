@@ -102,14 +102,11 @@ namespace Searcher
 				if(attrs.ContainsKey("cardinality"))
 				{
 					string cardinality = attrs["cardinality"];
-					ArrayList range = new ArrayList(cardinality.Split('.'));
-					// Удаляем ".."
-					range.RemoveAt(1);
+					ArrayList range = new ArrayList(cardinality.Split(new string[] { ".." }, StringSplitOptions.None));
 
-					if(range.Count != 2)
-						if((range[0].ToString() != "0" && range[0].ToString() != "1") ||
-							(range[1].ToString() != "1" && range[1].ToString() != "*"))
-							throw SE.CreateException("SEWrongAttributeValue", "cardinality", "relation", xmlReader.LineNumber, xmlReader.LinePosition);
+					if(range.Count != 2 || (range[0].ToString() != "0" && range[0].ToString() != "1") ||
+						(range[1].ToString() != "1" && range[1].ToString() != "*"))
+						throw SE.CreateException("SEWrongAttributeValue", "cardinality", "relation", xmlReader.LineNumber, xmlReader.LinePosition);
 					
 					relation.SetCardinality(int.Parse(range[0].ToString()), range[1].ToString() == "*" ? int.MaxValue - 1 : 1);
 				}
