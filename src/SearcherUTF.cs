@@ -592,7 +592,7 @@ namespace Searcher
             else if (value.GetType() == typeof(DateTime))
                 return String.Format("to_date('{0}','dd/mm/yyyy hh24 mi')", ((DateTime)value).ToString("dd/MM/yyyy HH mm", new CultureInfo("en-GB", false)));
             else if (value.GetType() == typeof(float) || value.GetType() == typeof(double))
-                return Convert.ToDouble(value).ToString("F", new CultureInfo("en-GB", false));
+                return Convert.ToDouble(value).ToString("R", new CultureInfo("en-GB", false));
             else if (value.GetType() == typeof(Guid))
             {
                 StringBuilder res = new StringBuilder("HEXTORAW('");
@@ -606,7 +606,7 @@ namespace Searcher
                 return res.ToString();
             }
             else
-                return value.ToString();
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
         }
 
         /// <summary>

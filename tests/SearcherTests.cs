@@ -139,6 +139,7 @@ namespace Searcher.Tests
 			Critery num = dictionary.AddCritery("num", "M");
 			num.Route = "PERSON/ID as PHONE/NUM";
 			num.Parse();
+			Assert.False(num.Path[0].Equals(num.Path[1]));
 
 			CriterySet set = NewSet(dictionary, "result=PERSON", "num=12:30|45");
 			Assert.Equal("select t0.ID from PERSON t0, PHONE t1 where (t0.ID = t1.PERSON_ID and t1.NUM in ('12:30','45'))", Normalize(set.GetSql(DbmsType.Oracle)));
@@ -209,7 +210,7 @@ namespace Searcher.Tests
 		[InlineData("Значение mobile отсутствует среди допустимых (home:H,work:W) для критерия kind", "kind=mobile")]
 		[InlineData("Неизвестная функция Foo", "Foo(name)=x")]
 		[InlineData("Не задан результат выборки (критерий result)", "name=x")]
-		[InlineData("Отсутствует путь между сущностями PERSON и ITEM", "result=PERSON", "price=1")]
+		[InlineData("Невозможно сформировать SQL-запрос", "result=PERSON", "price=1")]
 		public void CriterySet_ForbiddenInput_RaisesResourceMessage(string message, params string[] values)
 		{
 			ApplicationException e = Assert.Throws<ApplicationException>(() => Sql(DbmsType.Oracle, values));
@@ -240,7 +241,7 @@ namespace Searcher.Tests
 
 		[Theory]
 		[InlineData("select t0.ID from PERSON t0 where UPPER(t0.NAME) = 'O''BRIEN'", "result=PERSON", "name=O'Brien")]
-		[InlineData("select t0.ID from ITEM t0 where t0.PRICE between 1.500 and 2.500", "result=ITEM", "price=1.5:2.5")]
+		[InlineData("select t0.ID from ITEM t0 where t0.PRICE between 1.0625 and 2.5", "result=ITEM", "price=1.0625:2.5")]
 		[InlineData("select t0.ID from PERSON t0, (select t1.PERSON_ID, count(t1.NUM) cntN from PHONE t1 group by t1.PERSON_ID) sN where (sN.PERSON_ID = t0.ID and sN.cntN >= 3)", "result=PERSON", "Count(phone)=3:null")]
 		public void GetSql_Values_DecoratedInBothDialects(string expected, params string[] values)
 		{
@@ -257,13 +258,18 @@ namespace Searcher.Tests
 		<column name='ID' type='System.Int32' primary_key='1'/>
 		<column name='PERSON_ID' type='System.Int32'><relation entity='PERSON' column='ID' cardinality='1..1'/></column>
 		<column name='NUM' type='System.String'/>
+		<column name='OPER_ID' type='System.Int32'><relation entity='OPER' column='ID' cardinality='1..1'/></column>
 	</entity>
+	<entity name='OPER'><column name='ID' type='System.Int32' primary_key='1'/><column name='TITLE' type='System.String'/></entity>
 	<critery name='result' mask=''/>
 	<critery name='num' mask='M' column='PHONE/NUM'/>
 	<critery name='name' mask='M' column='PERSON/NAME'/>
+	<critery name='oper' mask='M' column='OPER/TITLE'/>
 </d>");
 			Assert.Equal("select t0.ID from PERSON t0, PHONE t1 where (t0.ID = t1.PERSON_ID and t1.NUM = '555')", Normalize(NewSet(dictionary, "result=PERSON", "num=555").GetSql(DbmsType.Oracle)));
 			Assert.Equal("select t0.ID from PHONE t0, PERSON t1 where (t0.PERSON_ID = t1.ID and t1.NAME = 'Smith')", Normalize(NewSet(dictionary, "result=PHONE", "name=Smith").GetSql(DbmsType.Oracle)));
+			// OPER связан только с PHONE: присоединяется к уже присоединенному PHONE
+			Assert.Equal("select t0.ID from PERSON t0, PHONE t1, OPER t2 where (t0.ID = t1.PERSON_ID and t1.NUM = '555' and t1.OPER_ID = t2.ID and t2.TITLE = 'Tele2')", Normalize(NewSet(dictionary, "result=PERSON", "num=555", "oper=Tele2").GetSql(DbmsType.Oracle)));
 		}
 
 		[Fact]
@@ -272,6 +278,15 @@ namespace Searcher.Tests
 			CultureInfo.CurrentCulture = new CultureInfo("en-US");
 			string today = DateTime.Today.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
 			Assert.Equal(String.Format("select t0.ID from PERSON t0 where t0.BIRTH between to_date('{0} 00 00','dd/mm/yyyy hh24 mi') and to_date('{0} 23 59','dd/mm/yyyy hh24 mi')", today), Sql(DbmsType.Oracle, "result=PERSON", "birth=&now"));
+		}
+
+		[Fact]
+		public void GetSql_Decimal_IsWrittenWithPointInCommaCulture()
+		{
+			CultureInfo.CurrentCulture = new CultureInfo("ru-RU");
+			Dictionary dictionary = Load("<d><entity name='ITEM'><column name='ID' type='System.Int32' primary_key='1'/><column name='COST' type='System.Decimal'/></entity><critery name='result' mask=''/><critery name='cost' mask='M' column='ITEM/COST'/></d>");
+			Assert.Equal("select t0.ID from ITEM t0 where t0.COST = 1.5", Normalize(NewSet(dictionary, "result=ITEM", "cost=1,5").GetSql(DbmsType.Oracle)));
+			Assert.Equal("select t0.ID from ITEM t0 where t0.COST = 1.5", Normalize(NewSet(dictionary, "result=ITEM", "cost=1,5").GetSql(DbmsType.MSSql)));
 		}
 	}
 }

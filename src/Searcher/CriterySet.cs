@@ -327,7 +327,7 @@ namespace Searcher
                 {
                     ArrayList paths = parent_junc.Root.Entity.FindPaths(current_junction.Root.Entity);
                     if (paths.Count == 0)
-                        throw SE.CreateException("SEMissingPath", parent_junc.Root.Entity.Name, current_junction.Root.Entity.Name);
+                        continue;   // пути нет - пробуем следующий присоединенный корень
 
                     joined.Add(current_junction);
                     Relation junr = ((Entity.Pair)paths[0]).First as Relation; 
@@ -337,7 +337,7 @@ namespace Searcher
                     cur_root.Options.MinOccurs = junr.Options.MinOccurs;
                     cur_root.Options.MaxOccurs = junr.Options.MaxOccurs;
 
-                    Root.AddChild(cur_root);
+                    parent_junc.Root.AddChild(cur_root);
                     all_juncs.RemoveAt(i);
                     need_continue = true;
                     i = 0;

@@ -71,7 +71,8 @@ namespace Searcher
 		[MethodImpl(MethodImplOptions.Synchronized)]
 		public IDictionary LoadDictionary(string name, string fileName)
 		{
-			return InternalLoadDictionary(name, new XmlTextReader(fileName));
+			using(XmlTextReader xmlReader = new XmlTextReader(fileName))
+				return InternalLoadDictionary(name, xmlReader);
 		}
 
 		/// <summary>
@@ -126,12 +127,11 @@ namespace Searcher
 
 		private IDictionary InternalLoadDictionary(string name, XmlTextReader xmlReader)
 		{
-			if(_dictionaries.Contains(name))
-				_dictionaries.Remove(name);
-	
 			xmlReader.XmlResolver = null;
 			Dictionary dictionary = new Dictionary();
 			dictionary.Load(xmlReader);
+			if(_dictionaries.Contains(name))
+				_dictionaries.Remove(name);
 			_dictionaries.Add(name, dictionary);
 			return dictionary;
 		}	

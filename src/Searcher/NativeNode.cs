@@ -65,8 +65,7 @@ namespace Searcher
 		/// <param name="t">Тип узла.</param>
 		protected ParseNode(NodeType t)
 		{
-			_id = _nextId;
-			System.Threading.Interlocked.Increment(ref _nextId);
+			_id = System.Threading.Interlocked.Increment(ref _nextId) - 1;
 			_nodeType = t;
 		}
 

@@ -122,12 +122,12 @@ namespace Searcher
 			Relation relation = obj as Relation;
 			if(relation == null)
 				return false;
-			return _parentColumn.Equals(relation._parentColumn) && _childColumn.Equals(relation._childColumn) && _entity.Equals(relation._entity);
+			return Equals(_parentColumn, relation._parentColumn) && Equals(_childColumn, relation._childColumn) && Equals(_entity, relation._entity);
 		}
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return _entity == null ? 0 : _entity.GetHashCode();
 		}
 
 		public Entity Entity

@@ -59,7 +59,7 @@ namespace Searcher
 			if ( value.GetType() == typeof (System.Single) ||
 				value.GetType() == typeof (System.Double))
 			{
-				return System.Convert.ToDouble(value).ToString("F",
+				return System.Convert.ToDouble(value).ToString("R",
 					new CultureInfo("en-US",false) );
 			}
 
@@ -67,7 +67,7 @@ namespace Searcher
 			{
 				return string.Format("'{0}'", value.ToString().ToUpper());
 			}
-			return value.ToString();
+			return System.Convert.ToString(value, CultureInfo.InvariantCulture);
 		}
 
 		public string DecoreColumn(object column)

@@ -50,7 +50,7 @@ namespace Searcher
 		public static bool operator <=(Bound x, Bound y) { return x.CompareTo(y) <= 0; }
 
 		public override bool Equals(object obj) { return CompareTo(obj) == 0;}
-		public override int GetHashCode() { return base.GetHashCode (); }
+		public override int GetHashCode() { return (_shift != 0 || _value == null) ? _shift : _value.GetHashCode(); }
 
 		public int CompareTo(object obj)
 		{
@@ -58,7 +58,7 @@ namespace Searcher
 			Bound tmp = obj as Bound;
 			int cmp = this._shift.CompareTo(tmp._shift);
 			if ((cmp == 0) && (this._shift == 0) && (tmp._shift == 0))
-					cmp = (this._value as IComparable).CompareTo(tmp._value);
+					cmp = (this._value == null) ? ((tmp._value == null) ? 0 : -1) : (this._value as IComparable).CompareTo(tmp._value);
 			return cmp;
 		}
 		#endregion
