@@ -51,7 +51,7 @@ namespace Searcher
         }
 
         Dictionary _dictionary = null;
-        ParseNode _rootDirectory = null;
+        ParseNode _root = null;
 
         public Dictionary Dictionary
         {
@@ -393,7 +393,7 @@ namespace Searcher
             ParseNode._nextId = 0;
             _items.Clear();
             _juncs.Clear();
-            _rootDirectory = null;
+            _root = null;
         }
 
         /// <summary>
@@ -460,9 +460,9 @@ namespace Searcher
         public ParseNode Root
         {
             [DebuggerStepThrough]
-            get { return _rootDirectory; }
+            get { return _root; }
             [DebuggerStepThrough]
-            set { _rootDirectory = value; }
+            set { _root = value; }
         }
         /// <summary>
         /// Задает значение, присваиваемое указанному аргументу.

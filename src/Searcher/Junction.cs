@@ -7,7 +7,7 @@ namespace Searcher
     [ComVisible(false)]
     public class Junction
     {
-        private Relation _rootDirectory = null;
+        private Relation _root = null;
         private ArrayList _items = new ArrayList();
 
         /// <summary>
@@ -23,9 +23,9 @@ namespace Searcher
         public Relation Root
         {
             [DebuggerStepThrough]
-            get { return _rootDirectory; }
+            get { return _root; }
             [DebuggerStepThrough]
-            set { _rootDirectory = value; }
+            set { _root = value; }
         }
 
         /// <summary>
