@@ -57,13 +57,13 @@ namespace Searcher
         private void ParseSwitch()
         {
             Switches.Clear();
-            String[] m1 = Value.Split(new Char[] { ',' });
-            if (m1.Length == 0)
+            String[] switchDefs = Value.Split(new Char[] { ',' });
+            if (switchDefs.Length == 0)
                 throw SE.CreateException("SEWrongValue", Value, Name);
-            foreach (String switchDef in m1)
+            foreach (String switchDef in switchDefs)
             {
-                String[] m2 = switchDef.Split(new Char[] { ':' });
-                Switches.Add(m2[0].Trim(), (m2.Length == 1) ? m2[0].Trim() : m2[1].Trim());
+                String[] keyValue = switchDef.Split(new Char[] { ':' });
+                Switches.Add(keyValue[0].Trim(), (keyValue.Length == 1) ? keyValue[0].Trim() : keyValue[1].Trim());
             }
         }
 
@@ -78,15 +78,15 @@ namespace Searcher
             Path.Clear();
 
             // Разбить путь
-            RegexOptions _options = RegexOptions.CultureInvariant | RegexOptions.IgnorePatternWhitespace | RegexOptions.Compiled | RegexOptions.Multiline | RegexOptions.IgnoreCase;
-            Regex regex = new Regex(@"((?<left>\w+)[ \t]+(?<sep>[a|A][s|S])[ \t]+(?<right>\w+)|(?<left>\w+))[\/]*", _options);
+            RegexOptions options = RegexOptions.CultureInvariant | RegexOptions.IgnorePatternWhitespace | RegexOptions.Compiled | RegexOptions.Multiline | RegexOptions.IgnoreCase;
+            Regex regex = new Regex(@"((?<left>\w+)[ \t]+(?<sep>[a|A][s|S])[ \t]+(?<right>\w+)|(?<left>\w+))[\/]*", options);
             MatchCollection matches = regex.Matches(Route);
             if (matches.Count == 0) throw SE.CreateException("SEBadPath", Route, Name);
 
             for (int i = 0; i != matches.Count; i++)
             {
-                object left = matches[i].Groups["left"].Value;
-                object right = matches[i].Groups["right"].Value;
+                string left = matches[i].Groups["left"].Value;
+                string right = matches[i].Groups["right"].Value;
                 if (i == 0)
                 {
                     // На повехности лежит левый компонент
@@ -110,7 +110,7 @@ namespace Searcher
 
                     // Разобать права часть пути
                     Relation rightRelation = null;
-                    if (right.ToString().Length != 0)
+                    if (right.Length != 0)
                     {
                         if (!link.Relations.Contains(right)) throw SE.CreateException("SEWrongColumnDefinition2", Route, Name, String.Format("Отсутствует определение {0}", right));
                         rightRelation = link.Relations[right] as Relation;
@@ -466,10 +466,10 @@ namespace Searcher
                                 {
                                     on.Value = String.Format("{0}.{1}", resNode.Alias, proj.Alias);
                                 }
-                                OperatorNode op1nd = new OperatorNode(OperatorType.And, false);
-                                op1nd.AddChild(op);
-                                op1nd.AddChild(ci.ParsedNode);
-                                op = op1nd;
+                                OperatorNode andNode = new OperatorNode(OperatorType.And, false);
+                                andNode.AddChild(op);
+                                andNode.AddChild(ci.ParsedNode);
+                                op = andNode;
                             }
                             break;
                     }
@@ -525,9 +525,9 @@ namespace Searcher
             res.Id = head.Id;
             parent.AddChild(res);
 
-            foreach (Object ss in head.Children)
+            foreach (Object child in head.Children)
             {
-                MakeQuery(ss as Relation, resNode, res, mth, level + 1);
+                MakeQuery(child as Relation, resNode, res, mth, level + 1);
             }
 
             return goal;
@@ -1115,12 +1115,12 @@ namespace Searcher
         {
             int i = 0;
             StringBuilder res = new StringBuilder();
-            Queue nodesQuery = new Queue(1000);
-            foreach (Object child in Children) nodesQuery.Enqueue(child);
+            Queue nodesQueue = new Queue(1000);
+            foreach (Object child in Children) nodesQueue.Enqueue(child);
             do
             {
                 if (i++ != 0) res.Append(", ");
-                ParseNode pn = nodesQuery.Dequeue() as ParseNode;
+                ParseNode pn = nodesQueue.Dequeue() as ParseNode;
                 if (pn is Relation)
                 {
                     Relation r = pn as Relation;
@@ -1131,9 +1131,9 @@ namespace Searcher
                     SqlNode sn = pn as SqlNode;
                     res.AppendFormat("({0}) {1}", sn.Decorate(decorator), sn.Alias);
                 }
-                foreach (Object child in pn.Children) nodesQuery.Enqueue(child);
+                foreach (Object child in pn.Children) nodesQueue.Enqueue(child);
             }
-            while (nodesQuery.Count != 0);
+            while (nodesQueue.Count != 0);
             return res.ToString();
         }
     }
