@@ -161,14 +161,14 @@ namespace Searcher
         /// </remarks>
         private bool GetNextChunk(ref int pos, object[] values, out object[] ret_values)
         {
-            byte atempts = 0xff;
+            byte attempts = 0xff;
             ArrayList al = new ArrayList();
 
             bool ret = pos < values.Length;
             if (ret)
             {
                 bool negative = (values[pos] as Range).Negative;
-                for (; pos<values.Length && atempts>0; atempts--)
+                for (; pos<values.Length && attempts>0; attempts--)
                 {
                     Range cur_critery = values[pos] as Range;
 
@@ -246,7 +246,7 @@ namespace Searcher
         /// <summary>
         /// Парсит аргументы, добавляя к разобранным критериям их соединения.
         /// </summary>
-        /// <exception cref="SformException">Критерий для указанного аргумента отсутствует.</exception>
+        /// <exception cref="ApplicationException">Критерий для указанного аргумента отсутствует.</exception>
         internal void Parse()
         {
             // проходим по всем коллекциям критериев
@@ -298,7 +298,7 @@ namespace Searcher
         /// <summary>
         /// Примыкает ветви в одну "большую" ветвь.
         /// </summary>
-        /// <exception cref="SformException">
+        /// <exception cref="ApplicationException">
         /// Невозможно рвзвязать выборку в структуре, отсутствуют связи для отыскания связи между первым элементом 
         /// выборки и остальными
         /// </exception>
@@ -315,7 +315,7 @@ namespace Searcher
             // joined - это те корни, которые уже присоединились
             ArrayList joined = new ArrayList();
             joined.Add(junc);
-            Root = junc.Root as Relation;
+            Root = junc.Root;
             Juncs.Remove(result);
             ArrayList all_juncs = new ArrayList(Juncs.Values);
             int i = 0;

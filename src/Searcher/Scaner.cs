@@ -89,12 +89,10 @@ namespace Searcher
 					}
 					else
 					{
-						object tmp = values[0];
-
 						// check for like operator
 						if ((ci.DataType == typeof(string)) && 
-							(tmp.ToString().StartsWith("%") || 
-							tmp.ToString().EndsWith("%")))
+							(values[0].StartsWith("%") || 
+							values[0].EndsWith("%")))
 						{
 							rng = new Range( ConvertType(values[0], ci.DataType), null, pfn);
 							rng.Op = OperatorType.Like;
